@@ -9,6 +9,11 @@ namespace Catalog.HybridCrypto;
 /// </summary>
 public class MlDsaSignatureVerifier : ISignatureVerifier
 {
+    /// <summary>ML-DSA-65 public key, signature and private seed sizes (FIPS 204).</summary>
+    public const int PublicKeySize = 1952;
+    public const int SignatureSize = 3309;
+    public const int PrivateSeedSize = 32;
+
     /// <inheritdoc />
     public bool Verify(
         ReadOnlySpan<byte> message,

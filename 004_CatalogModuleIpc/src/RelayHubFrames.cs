@@ -64,7 +64,7 @@ public static class RelayHubFrames
             FromSeq:    TryInt64(frame, "fromSeq", out var from) ? from : 0,
             ToSeq:      TryInt64(frame, "toSeq", out var to) ? to : 0,
             DeclaredAt: Str(frame, "declaredAt"),
-            Payload:    payload.Clone());
+            Marker:     payload.Clone());
         return true;
     }
 

@@ -23,12 +23,12 @@ public static class HybridKemDecapsulate
     {
         // The key layout is the X25519 secret key followed by the ML-KEM-1024 decapsulation key;
         // only the total length is checked.
-        if (recipientPrivateKey.Length != HybridKemCombined.PrivateKeySize)
+        if (recipientPrivateKey.Length != HybridKemSizes.CombinedPrivateKeySize)
         {
             throw new ArgumentException(
-                $"Recipient private key must be {HybridKemCombined.PrivateKeySize} bytes " +
-                $"(x25519_sk({HybridKemCombined.X25519PrivateKeySize}) || " +
-                $"mlkem1024_dk({HybridKemCombined.MlKem1024PrivateKeySize})), " +
+                $"Recipient private key must be {HybridKemSizes.CombinedPrivateKeySize} bytes " +
+                $"(x25519_sk({HybridKemSizes.ClassicalPrivateKeySize}) || " +
+                $"mlkem1024_dk({HybridKemSizes.PqPrivateKeySize})), " +
                 $"got {recipientPrivateKey.Length}.",
                 nameof(recipientPrivateKey));
         }
@@ -40,49 +40,49 @@ public static class HybridKemDecapsulate
 
         // Each field's length is checked first, so a malformed envelope throws ArgumentException
         // before any key work.
-        if (envelope.ClassicalEphemeralPk.Length != HybridKemCombined.X25519PublicKeySize)
+        if (envelope.ClassicalEphemeralPk.Length != HybridKemSizes.ClassicalPublicKeySize)
         {
             throw new ArgumentException(
-                $"Envelope.ClassicalEphemeralPk must be {HybridKemCombined.X25519PublicKeySize} bytes.",
+                $"Envelope.ClassicalEphemeralPk must be {HybridKemSizes.ClassicalPublicKeySize} bytes.",
                 nameof(envelope));
         }
 
-        if (envelope.PqCiphertext.Length != HybridKemCombined.MlKem1024CiphertextSize)
+        if (envelope.PqCiphertext.Length != HybridKemSizes.PqCiphertextSize)
         {
             throw new ArgumentException(
-                $"Envelope.PqCiphertext must be {HybridKemCombined.MlKem1024CiphertextSize} bytes.",
+                $"Envelope.PqCiphertext must be {HybridKemSizes.PqCiphertextSize} bytes.",
                 nameof(envelope));
         }
 
-        if (envelope.KdfSalt.Length != HybridKemCombined.HkdfSaltSize)
+        if (envelope.KdfSalt.Length != HybridKemSizes.KdfSaltSize)
         {
             throw new ArgumentException(
-                $"Envelope.KdfSalt must be {HybridKemCombined.HkdfSaltSize} bytes.",
+                $"Envelope.KdfSalt must be {HybridKemSizes.KdfSaltSize} bytes.",
                 nameof(envelope));
         }
 
-        if (envelope.AeadNonce.Length != HybridKemCombined.AesGcmNonceSize)
+        if (envelope.AeadNonce.Length != HybridKemSizes.AeadNonceSize)
         {
             throw new ArgumentException(
-                $"Envelope.AeadNonce must be {HybridKemCombined.AesGcmNonceSize} bytes.",
+                $"Envelope.AeadNonce must be {HybridKemSizes.AeadNonceSize} bytes.",
                 nameof(envelope));
         }
 
         // The ciphertext ends with the AES-GCM tag, so anything shorter cannot be split; an exact
         // tag length gives an empty plaintext.
-        if (envelope.AeadCiphertext.Length < HybridKemCombined.AesGcmTagSize)
+        if (envelope.AeadCiphertext.Length < HybridKemSizes.AeadTagSize)
         {
             throw new ArgumentException(
-                $"Envelope.AeadCiphertext must be at least {HybridKemCombined.AesGcmTagSize} bytes (AES-GCM tag).",
+                $"Envelope.AeadCiphertext must be at least {HybridKemSizes.AeadTagSize} bytes (AES-GCM tag).",
                 nameof(envelope));
         }
 
         // The slices follow the same order as the key layout above; reordering them gives the
         // wrong keys.
-        var recipientX25519Sk = recipientPrivateKey.Slice(0, HybridKemCombined.X25519PrivateKeySize);
+        var recipientX25519Sk = recipientPrivateKey.Slice(0, HybridKemSizes.ClassicalPrivateKeySize);
         var recipientMlKemDk = recipientPrivateKey.Slice(
-            HybridKemCombined.X25519PrivateKeySize,
-            HybridKemCombined.MlKem1024PrivateKeySize);
+            HybridKemSizes.ClassicalPrivateKeySize,
+            HybridKemSizes.PqPrivateKeySize);
 
         using var recipientX = Key.Import(
             KeyAgreementAlgorithm.X25519,
@@ -112,7 +112,7 @@ public static class HybridKemDecapsulate
             MLKemAlgorithm.MLKem1024,
             recipientMlKemDk);
 
-        var pqSs = new byte[HybridKemCombined.MlKem1024SharedSecretSize];
+        var pqSs = new byte[HybridKemSizes.PqSharedSecretSize];
         decapsulationKey.Decapsulate(envelope.PqCiphertext, pqSs);
 
         // The input keying material is the X25519 secret followed by the ML-KEM secret, and the
@@ -121,7 +121,7 @@ public static class HybridKemDecapsulate
         sharedXExport.CopyTo(ikm, 0);
         pqSs.CopyTo(ikm, sharedXExport.Length);
 
-        var aeadKey = new byte[HybridKemCombined.AesGcmKeySize];
+        var aeadKey = new byte[HybridKemSizes.CombinedSecretSize];
         // The salt from the envelope and the caller's info both bind the derived key; a different
         // info yields a different key and decryption fails.
         HKDF.DeriveKey(
@@ -140,15 +140,15 @@ public static class HybridKemDecapsulate
         try
         {
             // For example, 100 ciphertext bytes with a 16-byte tag give 84 plaintext bytes.
-            var plaintextLength = envelope.AeadCiphertext.Length - HybridKemCombined.AesGcmTagSize;
+            var plaintextLength = envelope.AeadCiphertext.Length - HybridKemSizes.AeadTagSize;
             var plaintext = new byte[plaintextLength];
 
-            using var aesGcm = new AesGcm(aeadKey, HybridKemCombined.AesGcmTagSize);
+            using var aesGcm = new AesGcm(aeadKey, HybridKemSizes.AeadTagSize);
             // A wrong tag, nonce, key or aad makes Decrypt throw, and no plaintext is returned.
             aesGcm.Decrypt(
                 nonce: envelope.AeadNonce.AsSpan(),
                 ciphertext: envelope.AeadCiphertext.AsSpan(0, plaintextLength),
-                tag: envelope.AeadCiphertext.AsSpan(plaintextLength, HybridKemCombined.AesGcmTagSize),
+                tag: envelope.AeadCiphertext.AsSpan(plaintextLength, HybridKemSizes.AeadTagSize),
                 plaintext: plaintext.AsSpan(),
                 associatedData: aad);
 

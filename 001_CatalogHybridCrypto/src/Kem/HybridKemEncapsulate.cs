@@ -28,14 +28,14 @@ public static class HybridKemEncapsulate
         ReadOnlySpan<byte> aad)
     {
         // The split below relies on exactly 32 + 1568 = 1600 bytes.
-        if (recipientPublicKey.Length != HybridKemEnvelopeFormat.RecipientPublicKeySize)
+        if (recipientPublicKey.Length != HybridKemSizes.CombinedPublicKeySize)
             throw new ArgumentException(
-                $"Recipient public key must be {HybridKemEnvelopeFormat.RecipientPublicKeySize} bytes " +
+                $"Recipient public key must be {HybridKemSizes.CombinedPublicKeySize} bytes " +
                 $"(x25519_pk(32) || mlkem1024_ek(1568)), got {recipientPublicKey.Length}.",
                 nameof(recipientPublicKey));
 
-        var recipientX25519 = recipientPublicKey[..HybridKemEnvelopeFormat.X25519PublicKeySize];
-        var recipientMlKemEk = recipientPublicKey[HybridKemEnvelopeFormat.X25519PublicKeySize..];
+        var recipientX25519 = recipientPublicKey[..HybridKemSizes.ClassicalPublicKeySize];
+        var recipientMlKemEk = recipientPublicKey[HybridKemSizes.ClassicalPublicKeySize..];
 
         // X25519 ephemeral + ECDH.
         using var ephemeral = Key.Create(
@@ -86,26 +86,26 @@ public static class HybridKemEncapsulate
 
         try
         {
-            var nonce = RandomNumberGenerator.GetBytes(HybridKemEnvelopeFormat.AesGcmNonceSize);
+            var nonce = RandomNumberGenerator.GetBytes(HybridKemSizes.AeadNonceSize);
             // The buffer holds the ciphertext followed by the tag. For example, a 32-byte CEK
             // gives 32 + AesGcmTagSize bytes.
-            var ciphertextWithTag = new byte[plaintext.Length + HybridKemEnvelopeFormat.AesGcmTagSize];
+            var ciphertextWithTag = new byte[plaintext.Length + HybridKemSizes.AeadTagSize];
 
-            using var aesGcm = new AesGcm(aesKey, HybridKemEnvelopeFormat.AesGcmTagSize);
+            using var aesGcm = new AesGcm(aesKey, HybridKemSizes.AeadTagSize);
             aesGcm.Encrypt(
                 nonce,
                 plaintext,
                 ciphertextWithTag.AsSpan(0, plaintext.Length),
-                ciphertextWithTag.AsSpan(plaintext.Length, HybridKemEnvelopeFormat.AesGcmTagSize),
+                ciphertextWithTag.AsSpan(plaintext.Length, HybridKemSizes.AeadTagSize),
                 aad);
 
             // Info and aad are not stored, so the caller must supply them again to unwrap.
             return new HybridKemEnvelope(
-                EphemeralX25519PublicKey: ephemeralPub,
-                KemCiphertext: mlKemCiphertext,
-                Salt: salt,
-                Nonce: nonce,
-                CiphertextWithTag: ciphertextWithTag);
+                ClassicalEphemeralPk: ephemeralPub,
+                PqCiphertext: mlKemCiphertext,
+                KdfSalt: salt,
+                AeadNonce: nonce,
+                AeadCiphertext: ciphertextWithTag);
         }
         finally
         {

@@ -26,6 +26,9 @@ public static class HybridKemSizes
     /// </summary>
     public const int PqCiphertextSize = 1568;
 
+    /// <summary>ML-KEM-1024 shared secret length (32 bytes, FIPS 203).</summary>
+    public const int PqSharedSecretSize = 32;
+
     /// <summary>
     /// Combined hybrid public key on the wire — X25519 public || ML-KEM-1024 public.
     /// </summary>

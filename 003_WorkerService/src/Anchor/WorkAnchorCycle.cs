@@ -112,18 +112,18 @@ public static class WorkAnchorCycle
 		}
 
 		var claim = RegistryAnchorClaimBuilder.BuildClaim(new RegistryAnchorInputs(
-			StreamAssetId: chain.StreamAssetId,
+			Subject: chain.StreamAssetId,
 			CprOperatorId: chain.CprOperatorId,
 			ClientIdempotencyKey: token,
 			RegistryType: chain.RegistryType,
 			RegistryOperator: options.RegistryOperator,
 			SequenceNumber: seq,
-			PriorClaimId: chain.LastClaimId,
+			PreviousClaimId: chain.LastClaimId,
 			IntervalStart: intervalStart,
 			IntervalEnd: intervalEnd,
 			OperationCount: batch.OperationCount,
 			MerkleRoot: root,
-			SnapshotAt: intervalEnd,
+			ClientAssertedTime: intervalEnd,
 			MerkleAlgorithm: "SHA-512",
 			GrantedBy: chain.GrantedBy));
 

@@ -122,7 +122,7 @@ public sealed class HubWorkClaimSigner : IWorkClaimSigner
             PeerServiceId, Mode,
             (requestId, requestedAt) => CrossModuleCanonical.BuildSignBlob(
                 PeerServiceId, requestId, "work", requestedAt,
-                _fingerprint, blobDigest),
+                _fingerprint, blobDigest, ""),
             extra, ct).ConfigureAwait(false);
 
         byte[] spki = RequiredBase64(response, "publicKey");

@@ -79,4 +79,14 @@ public sealed class EfsLifecycleException : Exception
     public string? Reason { get; }
     public string ServerMessage { get; }
     public EfsFailureKind Kind { get; }
+
+    public EfsLifecycleException(string operation, HttpStatusCode status, string? reason, string message, Exception? inner = null)
+        : base($"EFS {operation} failed ({(int)status}{(reason is null ? "" : ", " + reason)}): {message}", inner)
+    {
+        Operation = operation;
+        Status = status;
+        Reason = reason;
+        ServerMessage = message;
+        Kind = EfsErrorClassifier.Classify(status, reason);
+    }
 }

@@ -2,6 +2,7 @@ using Catalog.Dashboard;
 using Microsoft.EntityFrameworkCore;
 using RecorderLib.Data;
 using RecorderLib.Data.Entities;
+using RecorderLib.Models;
 
 namespace RecorderLib.Services;
 

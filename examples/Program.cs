@@ -1,0 +1,11 @@
+// One short example per library: dotnet run --project examples -- crypto|claims|ipc|recorder
+using Security.Examples;
+
+switch (args.FirstOrDefault())
+{
+    case "crypto": CryptoExample.Run(); break;
+    default:
+        Console.WriteLine("usage: dotnet run --project examples -- crypto");
+        return 1;
+}
+return 0;

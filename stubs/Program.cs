@@ -1,0 +1,7 @@
+// Starts the stand-in program: dotnet run --project stubs -- [port] (default 5590).
+using Security.Stubs;
+
+var port = args.Length > 0 ? int.Parse(args[0]) : 5590;
+await using var server = await StandInServer.StartAsync(port, quiet: false);
+Console.WriteLine($"stand-ins listening on {server.BaseUrl}");
+await Task.Delay(Timeout.Infinite);
