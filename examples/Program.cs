@@ -4,8 +4,9 @@ using Security.Examples;
 switch (args.FirstOrDefault())
 {
     case "crypto": CryptoExample.Run(); break;
+    case "claims": ClaimsExample.Run(); break;
     default:
-        Console.WriteLine("usage: dotnet run --project examples -- crypto");
+        Console.WriteLine("usage: dotnet run --project examples -- crypto|claims");
         return 1;
 }
 return 0;
