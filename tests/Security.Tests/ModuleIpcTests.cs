@@ -1,0 +1,206 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Catalog.CanonicalJson;
+using Catalog.Dashboard;
+using Catalog.HybridCrypto;
+using Catalog.ModuleIpc;
+using Microsoft.Extensions.Logging.Abstractions;
+using Security.Stubs;
+using WorkerService.Hub;
+
+namespace Security.Tests;
+
+public class ModuleIpcTests
+{
+    internal static readonly CatalogLogger Log = new(NullLogger<CatalogLogger>.Instance);
+
+    [Fact]
+    public void Canonical_builders_join_fields_in_order()
+    {
+        Assert.Equal("registry-request|cpr|r1|work|acquire-asset-id|t|1000|shuffled|tok|work",
+            Encoding.UTF8.GetString(CrossModuleCanonical.BuildAcquireAssetId("cpr", "r1", "work", "t", 1000, "shuffled", "tok", "work")));
+        Assert.Equal("registry-request|cpr|r1|work|acquire-asset-id|t|2|sequential|tok",
+            Encoding.UTF8.GetString(CrossModuleCanonical.BuildAcquireAssetId("cpr", "r1", "work", "t", 2, "sequential", "tok")));
+        Assert.Equal("registry-request|cpr|r1|work|register-asset|t|a|d|tok|",
+            Encoding.UTF8.GetString(CrossModuleCanonical.BuildRegisterAsset("cpr", "r1", "work", "t", "a", "d", "tok")));
+        Assert.Equal(CrossModuleCanonical.BuildSignBlob("cpr", "r", "w", "t", "fp", "d", null!), CrossModuleCanonical.BuildSignBlob("cpr", "r", "w", "t", "fp", "d", ""));
+        Assert.Equal("registry-response|work|r1|cpr|register-module|t|pk",
+            Encoding.UTF8.GetString(CrossModuleCanonical.BuildRegisterModuleResponse("work", "r1", "cpr", "t", "pk")));
+        Assert.EndsWith("|a|true", Encoding.UTF8.GetString(CrossModuleCanonical.BuildDescribeAsset("cpr", "r", "w", "t", "a", true)));
+        Assert.EndsWith("|a|false", Encoding.UTF8.GetString(CrossModuleCanonical.BuildDescribeAsset("cpr", "r", "w", "t", "a", false)));
+        Assert.Equal(CrossModuleCanonical.ComputeCidsDigest(["b", "a", "a"]),
+            Convert.ToBase64String(SHA512.HashData("a,a,b"u8)));
+        Assert.Equal(CrossModuleCanonical.ComputeChatAddressDigest("p", "v"), Convert.ToBase64String(SHA512.HashData("p|v"u8)));
+        Assert.Equal(CrossModuleCanonical.ComputeMailAddressDigest("m"), Convert.ToBase64String(SHA512.HashData("m"u8)));
+    }
+
+    private static readonly DateTimeOffset Now = new(2026, 1, 27, 7, 0, 0, TimeSpan.Zero);
+
+    private sealed class FixedTime(DateTimeOffset now) : TimeProvider
+    {
+        public override DateTimeOffset GetUtcNow() => now;
+    }
+
+    private static Dictionary<string, string> RegisterRequest(ModuleIdentity peer, DateTimeOffset at)
+    {
+        var requestedAt = at.ToString("o");
+        var signature = peer.SignBase64(CrossModuleCanonical.BuildRegisterModuleRequest("cpr", "r1", "work", requestedAt, peer.PublicKeyBase64));
+        return new()
+        {
+            ["requestId"] = "r1", ["requesterId"] = "work", ["requestedAt"] = requestedAt, ["signerPubkey"] = peer.PublicKeyBase64,
+            ["signature"] = signature, ["_senderServiceId"] = "work", ["_senderConnectionId"] = "c1",
+        };
+    }
+
+    private static RegisterModuleHandler.Result Handle(RegisterModuleHandler handler, Dictionary<string, string> fields) =>
+        handler.Handle(JsonSerializer.SerializeToElement(fields));
+
+    [Fact]
+    public void Register_module_approves_a_signed_request_and_signs_its_answer()
+    {
+        var local = ModuleIdentity.Generate();
+        var peer = ModuleIdentity.Generate();
+        var directory = new InMemoryCrossModulePublicKeyDirectory();
+        var handler = new RegisterModuleHandler("cpr", local, directory, Log, new FixedTime(Now));
+
+        var result = Handle(handler, RegisterRequest(peer, Now.AddMinutes(-4)));
+
+        Assert.True(result.Approved);
+        Assert.Equal(Convert.FromBase64String(peer.PublicKeyBase64), directory.Get("c1", "work"));
+        Assert.Null(directory.Get("c2", "work"));
+        var signed = CrossModuleCanonical.BuildRegisterModuleResponse("work", "r1", "cpr", result.RespondedAt!, result.ResponderPubkeyBase64!);
+        Assert.True(Ed25519Verifier.Verify(Convert.FromBase64String(local.PublicKeyBase64), signed, Convert.FromBase64String(result.SignatureBase64!)));
+    }
+
+    public static TheoryData<string, string, string?> Refusals => new()
+    {
+        { "missing-field", "signature", null },
+        { "requester-mismatch", "_senderServiceId", "other" },
+        { "missing-sender-connection-id", "_senderConnectionId", null },
+        { "bad-timestamp", "requestedAt", "yesterday" },
+        { "clock-skew", "requestedAt", Now.AddMinutes(6).ToString("o") },
+        { "bad-base64", "signature", "%%%" },
+        { "bad-pubkey-length", "signerPubkey", Convert.ToBase64String(new byte[31]) },
+        { "bad-signature", "signature", Convert.ToBase64String(new byte[64]) },
+    };
+
+    [Theory]
+    [MemberData(nameof(Refusals))]
+    public void Register_module_refuses(string reason, string field, string? value)
+    {
+        var directory = new InMemoryCrossModulePublicKeyDirectory();
+        var handler = new RegisterModuleHandler("cpr", ModuleIdentity.Generate(), directory, Log, new FixedTime(Now));
+        var request = RegisterRequest(ModuleIdentity.Generate(), Now);
+        if (value is null) request.Remove(field);
+        else request[field] = value;
+
+        var result = Handle(handler, request);
+
+        Assert.False(result.Approved);
+        Assert.Equal(reason, result.Reason);
+        Assert.Null(result.SignatureBase64);
+        Assert.Null(directory.Get("c1", "work"));
+    }
+
+    [Fact]
+    public void Key_directory_isolates_connections_and_copies()
+    {
+        var directory = new InMemoryCrossModulePublicKeyDirectory();
+        var key = RandomNumberGenerator.GetBytes(32);
+        directory.Set("c1", "work", key);
+        key[0] ^= 1;
+        var stored = directory.Get("c1", "work")!;
+        Assert.NotEqual(key, stored);
+        stored[1] ^= 1;
+        Assert.NotEqual(stored, directory.Get("c1", "work"));
+        Assert.Null(directory.Get("c2", "work"));
+        directory.Set("c2", "work", RandomNumberGenerator.GetBytes(32));
+        Assert.Equal(2, directory.CountForService("work"));
+        Assert.NotNull(directory.GetAnyForService("work"));
+        Assert.Null(directory.GetAnyForService("cpr"));
+        Assert.Throws<ArgumentException>(() => directory.Set("c1", "work", new byte[16]));
+    }
+
+    [Fact]
+    public void Relay_hub_frames_are_written_and_read()
+    {
+        var ack = JsonSerializer.SerializeToElement(RelayHubFrames.AckEnvelope("r1", "op", "ch", 7));
+        Assert.Equal("""{"type":"relay-ack","requestId":"r1","channel":{"operatorId":"op","channelId":"ch"},"position":7}""", ack.GetRawText());
+        Assert.Equal(7, JsonSerializer.SerializeToElement(RelayHubFrames.AckBoundaryMarker("r", "op", "ch", 7)).GetProperty("markerNo").GetInt64());
+
+        var marker = JsonDocument.Parse("""{"type":"relay-marker","channel":{"channelId":"ch"},"markerNo":3,"fromSeq":1,"toSeq":9,"declaredAt":"t","marker":{"x":1}}""").RootElement;
+        Assert.True(RelayHubFrames.TryReadMarker(marker, out var m));
+        Assert.Equal(("", "ch", 3L, 1L, 9L), (m!.OperatorId, m.ChannelId, m.MarkerNo, m.FromSeq, m.ToSeq));
+        Assert.Equal(1, m.Marker.GetProperty("x").GetInt32());
+
+        foreach (var bad in new[]
+        {
+            """{"type":"relay-ack","channel":{"channelId":"ch"},"markerNo":3,"marker":{}}""",
+            """{"type":"relay-marker","channel":{"channelId":""},"markerNo":3,"marker":{}}""",
+            """{"type":"relay-marker","channel":{"channelId":"ch"},"markerNo":3.5,"marker":{}}""",
+            """{"type":"relay-marker","channel":{"channelId":"ch"},"markerNo":3,"marker":[]}""",
+            "[]",
+        })
+            Assert.False(RelayHubFrames.TryReadMarker(JsonDocument.Parse(bad).RootElement, out _));
+
+        Assert.True(RelayHubFrames.TryReadAckResult(JsonDocument.Parse("""{"type":"relay-ack-result","requestId":"r","ok":false,"reason":"full"}""").RootElement, out var result));
+        Assert.Equal((false, "full", null, null), (result!.Ok, result.Reason, result.ChannelId, result.Position));
+        Assert.False(RelayHubFrames.TryReadAckResult(JsonDocument.Parse("""{"type":"relay-ack-result","ok":"true"}""").RootElement, out _));
+    }
+
+    internal static ModuleHubClient HubClient(int port, bool disableLoop = false) => new(
+        port, "work", ModuleIdentity.Generate(), new InMemoryCrossModulePublicKeyDirectory(), Log,
+        (code, message, _) => new WorkHubException(code, message), disableReconnectLoop: disableLoop);
+
+    [Fact]
+    public async Task Hub_client_registers_and_is_answered_by_the_hub_stand_in()
+    {
+        await using var server = await StandInServer.StartAsync(0);
+        await using var client = HubClient(server.Port);
+        var jcs = new JcsSerializer();
+
+        var acquired = await client.SendRequestAsync("cpr", "acquire-asset-id",
+            (id, at) => CrossModuleCanonical.BuildAcquireAssetId("cpr", id, "work", at, 2, "sequential", "token-0123456789abcdef", "work"),
+            new Dictionary<string, object?> { ["count"] = 2, ["format"] = "sequential", ["idempotencyToken"] = "token-0123456789abcdef", ["kind"] = "work" });
+        Assert.True(client.IsConnected);
+        Assert.Equal("cpr-standin", acquired.GetProperty("operatorId").GetString());
+        var assetId = acquired.GetProperty("assetIds")[0].GetString()!;
+
+        var files = JsonSerializer.SerializeToElement(new[] { new { role = "master", sha512 = "00", bytes = 1 } });
+        var digest = Convert.ToBase64String(SHA512.HashData(jcs.Canonicalize(files)));
+        var registered = await client.SendRequestAsync("cpr", "register-asset",
+            (id, at) => CrossModuleCanonical.BuildRegisterAsset("cpr", id, "work", at, assetId, digest, "tok"),
+            new Dictionary<string, object?> { ["assetId"] = assetId, ["files"] = files, ["idempotencyToken"] = "tok" });
+        Assert.Equal($"{assetId}.cpr-standin.1", registered.GetProperty("claimId").GetString());
+
+        var blob = "claim bytes"u8.ToArray();
+        var fingerprint = new string('a', 128);
+        var signed = await client.SendRequestAsync("cpr", "sign-blob",
+            (id, at) => CrossModuleCanonical.BuildSignBlob("cpr", id, "work", at, fingerprint, Convert.ToBase64String(SHA512.HashData(blob)), ""),
+            new Dictionary<string, object?> { ["fingerprint"] = fingerprint, ["blob"] = Convert.ToBase64String(blob) });
+        Assert.True(new HybridEd25519MlDsa65SignatureVerifier().Verify(blob,
+            Convert.FromBase64String(signed.GetProperty("signature").GetString()!),
+            Convert.FromBase64String(signed.GetProperty("publicKey").GetString()!), SigningProfiles.HybridEd25519MlDsa65));
+
+        // Bytes signed for one blob do not stand for another: the peer refuses, mapped through the factory.
+        var refused = await Assert.ThrowsAsync<WorkHubException>(() => client.SendRequestAsync("cpr", "sign-blob",
+            (id, at) => CrossModuleCanonical.BuildSignBlob("cpr", id, "work", at, fingerprint, "other-digest", ""),
+            new Dictionary<string, object?> { ["fingerprint"] = fingerprint, ["blob"] = Convert.ToBase64String(blob) }));
+        Assert.Equal("bad-signature", refused.Code);
+
+        var timedOut = await Assert.ThrowsAsync<WorkHubException>(() => client.SendRequestAsync("cpr", "sign-blob",
+            (id, at) => CrossModuleCanonical.BuildSignBlob("cpr", id, "work", at, fingerprint, "d", ""),
+            new Dictionary<string, object?>(), timeout: TimeSpan.FromTicks(1)));
+        Assert.Equal(ModuleHubClient.TimeoutCode, timedOut.Code);
+    }
+
+    [Fact]
+    public async Task Hub_client_without_a_hub_is_not_connected()
+    {
+        await using var client = HubClient(1, disableLoop: true);
+        var ex = await Assert.ThrowsAsync<WorkHubException>(() => client.EnsureModuleRegisteredAsync("cpr"));
+        Assert.Equal("dashboard-not-connected", ex.Code);
+        Assert.False(client.IsConnected);
+    }
+}
