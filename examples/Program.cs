@@ -6,8 +6,9 @@ switch (args.FirstOrDefault())
     case "crypto": CryptoExample.Run(); break;
     case "claims": ClaimsExample.Run(); break;
     case "ipc": IpcExample.Run(); break;
+    case "recorder": await RecorderExample.RunAsync(); break;
     default:
-        Console.WriteLine("usage: dotnet run --project examples -- crypto|claims|ipc");
+        Console.WriteLine("usage: dotnet run --project examples -- crypto|claims|ipc|recorder");
         return 1;
 }
 return 0;

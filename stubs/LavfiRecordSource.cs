@@ -14,7 +14,7 @@ public sealed class LavfiRecordSource : IRecordSource
         _audio = audio;
     }
 
-    /// <summary>A 320x240, 15 fps test picture standing in for a screen or camera.</summary>
+    /// <summary>A moving 640x480, 30 fps test picture standing in for a screen or camera.</summary>
     public static LavfiRecordSource Video() => new(false);
 
     /// <summary>A 440 Hz tone standing in for a microphone.</summary>
@@ -22,7 +22,7 @@ public sealed class LavfiRecordSource : IRecordSource
 
     public string GetInputArgs(string? codec) => _audio
         ? "-re -f lavfi -i sine=frequency=440:sample_rate=48000"
-        : "-re -f lavfi -i testsrc=size=320x240:rate=15";
+        : "-re -f lavfi -i testsrc2=size=640x480:rate=30";
 
     public string GetPreviewOutputArgs(SourceEncodingConfig config) => string.Create(CultureInfo.InvariantCulture,
         $"-c:v {config.Codec} -preset {config.Preset} -crf {config.Crf} -tune zerolatency -pix_fmt yuv420p " +

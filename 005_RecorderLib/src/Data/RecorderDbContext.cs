@@ -23,6 +23,7 @@ public class RecorderDbContext : DbContext
         {
             b.HasIndex(c => c.ServerId).HasFilter("serverid IS NOT NULL");
             b.HasIndex(c => c.SessionId);
+            b.HasIndex(c => c.SourceRecordingId);
             b.HasIndex(c => new { c.SourceRecordingId, c.Sequence }).IsUnique();
             b.HasOne(c => c.Session).WithMany(s => s.Chunks).HasForeignKey(c => c.SessionId).OnDelete(DeleteBehavior.Cascade);
             b.HasOne(c => c.SourceRecording).WithMany(s => s.Chunks).HasForeignKey(c => c.SourceRecordingId).OnDelete(DeleteBehavior.Cascade);
