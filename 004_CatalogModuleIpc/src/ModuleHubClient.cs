@@ -70,7 +70,10 @@ public sealed class ModuleHubClient : IAsyncDisposable
     /// The register-module exchange with <paramref name="peerServiceId"/> on this connection: our
     /// signed key goes out, the peer's signed answer is verified and its key kept.
     /// </summary>
-    public async Task EnsureModuleRegisteredAsync(string peerServiceId, CancellationToken ct = default)
+    public Task EnsureModuleRegisteredAsync(string peerServiceId, CancellationToken ct = default) =>
+        EnsureRegisteredAsync(peerServiceId, null, ct);
+
+    private async Task EnsureRegisteredAsync(string peerServiceId, TimeSpan? timeout, CancellationToken ct)
     {
         var connectionId = await WaitConnectedAsync(ct).ConfigureAwait(false);
         await _registerLock.WaitAsync(ct).ConfigureAwait(false);
@@ -89,7 +92,7 @@ public sealed class ModuleHubClient : IAsyncDisposable
                 ["signerPubkey"] = _identity.PublicKeyBase64,
                 ["signature"] = _identity.SignBase64(signed),
             };
-            var result = await ExchangeAsync(peerServiceId, "register-module", requestId, payload, null, ct)
+            var result = await ExchangeAsync(peerServiceId, "register-module", requestId, payload, timeout, ct)
                 .ConfigureAwait(false);
 
             var respondedAt = Str(result, "respondedAt");
@@ -133,7 +136,7 @@ public sealed class ModuleHubClient : IAsyncDisposable
         CancellationToken ct = default,
         TimeSpan? timeout = null)
     {
-        await EnsureModuleRegisteredAsync(peerServiceId, ct).ConfigureAwait(false);
+        await EnsureRegisteredAsync(peerServiceId, timeout, ct).ConfigureAwait(false);
         var requestId = Guid.NewGuid().ToString("N");
         var requestedAt = _time.GetUtcNow().ToString("o");
         var payload = new Dictionary<string, object?>(extraFields)

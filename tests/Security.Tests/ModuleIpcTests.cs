@@ -1,3 +1,4 @@
+using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -189,10 +190,23 @@ public class ModuleIpcTests
             new Dictionary<string, object?> { ["fingerprint"] = fingerprint, ["blob"] = Convert.ToBase64String(blob) }));
         Assert.Equal("bad-signature", refused.Code);
 
-        var timedOut = await Assert.ThrowsAsync<WorkHubException>(() => client.SendRequestAsync("cpr", "sign-blob",
-            (id, at) => CrossModuleCanonical.BuildSignBlob("cpr", id, "work", at, fingerprint, "d", ""),
-            new Dictionary<string, object?>(), timeout: TimeSpan.FromTicks(1)));
-        Assert.Equal(ModuleHubClient.TimeoutCode, timedOut.Code);
+    }
+
+    [Fact]
+    public async Task Hub_client_times_out_when_the_hub_does_not_answer()
+    {
+        await using var silentHub = await RecorderLibTests.SocketServer(async (socket, ct) =>
+        {
+            await socket.SendAsync("""{"type":"hello","connectionId":"c1"}"""u8.ToArray(), WebSocketMessageType.Text, true, ct);
+            var buffer = new byte[64 * 1024];
+            while ((await socket.ReceiveAsync(buffer, ct)).MessageType != WebSocketMessageType.Close) { }
+        }, ModuleHubClient.Path);
+        await using var client = HubClient(new Uri(silentHub.Urls.First()).Port);
+
+        var ex = await Assert.ThrowsAsync<WorkHubException>(() => client.SendRequestAsync("cpr", "sign-blob",
+            (id, at) => CrossModuleCanonical.BuildSignBlob("cpr", id, "work", at, "fp", "d", ""),
+            new Dictionary<string, object?>(), timeout: TimeSpan.FromMilliseconds(300)));
+        Assert.Equal(ModuleHubClient.TimeoutCode, ex.Code);
     }
 
     [Fact]

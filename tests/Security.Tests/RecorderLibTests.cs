@@ -247,14 +247,14 @@ public class RecorderLibTests
     }
 
     /// <summary>A loopback WebSocket server whose one route hands the socket to <paramref name="serve"/>.</summary>
-    private static async Task<WebApplication> SocketServer(Func<WebSocket, CancellationToken, Task> serve)
+    internal static async Task<WebApplication> SocketServer(Func<WebSocket, CancellationToken, Task> serve, string path = "/ws")
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         builder.Logging.ClearProviders();
         var app = builder.Build();
         app.UseWebSockets();
-        app.Map("/ws", async (HttpContext context) =>
+        app.Map(path, async (HttpContext context) =>
         {
             using var socket = await context.WebSockets.AcceptWebSocketAsync();
             await serve(socket, context.RequestAborted);
