@@ -153,7 +153,7 @@ public class RecorderLibTests
         Assert.True(File.Exists(keep));
     }
 
-    private static async Task<int> PendingSession(IServiceProvider services, string dir, bool brokenOverlay = false)
+    internal static async Task<int> PendingSession(IServiceProvider services, string dir, bool brokenOverlay = false)
     {
         using var scope = services.CreateScope();
         var ctx = scope.ServiceProvider.GetRequiredService<RecorderDbContext>();
