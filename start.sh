@@ -6,8 +6,9 @@ cd "$(dirname "$0")"
 . scripts/setup.sh
 dotnet build -v q stubs/Stubs.csproj
 dotnet build -v q 003_WorkerService/WorkerService.csproj
-dotnet run --no-build --project stubs/Stubs.csproj -- 5590 &
+dotnet stubs/bin/Debug/net10.0/Security.Stubs.dll 5590 &
 stubs=$!
-trap 'kill $stubs 2>/dev/null' EXIT INT TERM
-cd 003_WorkerService
-dotnet run --no-build "$@"
+(cd 003_WorkerService && exec dotnet bin/Debug/net10.0/WorkerService.dll "$@") &
+worker=$!
+trap 'kill $stubs $worker 2>/dev/null' EXIT INT TERM
+wait $worker

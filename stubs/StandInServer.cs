@@ -44,6 +44,9 @@ public sealed class StandInServer : IAsyncDisposable
         return server;
     }
 
+    /// <summary>Completes when the program is asked to stop (Ctrl+C, SIGTERM).</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync()
     {
         await _app.StopAsync();
