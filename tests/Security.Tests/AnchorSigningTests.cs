@@ -10,15 +10,6 @@ namespace Security.Tests;
 
 public class AnchorSigningTests
 {
-    private sealed class AnsweringHub(object answer) : IWorkHubClient
-    {
-        public bool IsConnected => true;
-        public Task EnsureModuleRegisteredAsync(string peerServiceId, CancellationToken ct = default) => Task.CompletedTask;
-        public Task<JsonElement> SendAndAwaitAsync(string peerServiceId, string mode, Func<string, string, byte[]> canonicalBuilder,
-            IReadOnlyDictionary<string, object?> extraFields, CancellationToken ct = default, TimeSpan? timeout = null) =>
-            Task.FromResult(JsonSerializer.SerializeToElement(answer));
-    }
-
     private static ConfiguredWorkIdentityProvider Identity(string? seedFile) => new(new ConfigurationBuilder()
         .AddInMemoryCollection(new Dictionary<string, string?>
         {

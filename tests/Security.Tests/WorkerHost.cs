@@ -1,4 +1,4 @@
-using System.Net.Http.Json;
+using System.Text.Json;
 using Catalog.CanonicalJson;
 using Catalog.HybridCrypto;
 using Catalog.RegistryClaimClient;
@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Security.Stubs;
+using WorkerService.Hub;
 using WorkerService.Data;
 
 namespace Security.Tests;
@@ -86,4 +87,18 @@ public static class Issuer
     public static Task<string> RevokeAsync(StandInServer standIns, string grantClaimId) =>
         SubmitAsync(standIns, DelegationClaimBuilder.BuildRevokeClaim(new DelegationRevokeInputs(
             "issuerstream", "issuer", ClientIdempotencyToken.New(), grantClaimId, DateTime.UtcNow)));
+}
+
+/// <summary>A hub that answers every request with <paramref name="answer"/>, for the callers' answer handling.</summary>
+public sealed class AnsweringHub(object answer) : IWorkHubClient
+{
+    public int Calls { get; private set; }
+    public bool IsConnected => true;
+    public Task EnsureModuleRegisteredAsync(string peerServiceId, CancellationToken ct = default) => Task.CompletedTask;
+    public Task<JsonElement> SendAndAwaitAsync(string peerServiceId, string mode, Func<string, string, byte[]> canonicalBuilder,
+        IReadOnlyDictionary<string, object?> extraFields, CancellationToken ct = default, TimeSpan? timeout = null)
+    {
+        Calls++;
+        return Task.FromResult(JsonSerializer.SerializeToElement(answer));
+    }
 }

@@ -140,19 +140,6 @@ public sealed class WorkerJobsTests : IAsyncLifetime
         await Assert.ThrowsAsync<ArgumentException>(() => vendor.AcquireAsync(1, "short"));
     }
 
-    private sealed class AnsweringHub(object answer) : IWorkHubClient
-    {
-        public int Calls { get; private set; }
-        public bool IsConnected => true;
-        public Task EnsureModuleRegisteredAsync(string peerServiceId, CancellationToken ct = default) => Task.CompletedTask;
-        public Task<JsonElement> SendAndAwaitAsync(string peerServiceId, string mode, Func<string, string, byte[]> canonicalBuilder,
-            IReadOnlyDictionary<string, object?> extraFields, CancellationToken ct = default, TimeSpan? timeout = null)
-        {
-            Calls++;
-            return Task.FromResult(JsonSerializer.SerializeToElement(answer));
-        }
-    }
-
     [Fact]
     public async Task Hub_answers_that_are_malformed_or_missing_raise_hub_errors()
     {
