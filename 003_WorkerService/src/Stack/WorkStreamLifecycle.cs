@@ -63,7 +63,7 @@ public sealed class WorkStreamLifecycle : IWorkStreamLifecycle
                 AssetId = assetId,
                 CprOperatorId = vended.OperatorId,
                 RegistrationClaimId = claimId,
-                PartyStreamGenesisId = claimId,
+                PartyStreamGenesisId = "",
                 Kind = Kind,
                 CreatedAt = DateTime.UtcNow,
             };
