@@ -47,7 +47,7 @@ public sealed class CprRegistryStandIn
         {
             lock (_lock)
             {
-                return _assets.TryGetValue(id, out var a)
+                return _assets.TryGetValue(id, out var a) && a.ClaimIds.Count > 0
                     ? Results.Json(new { latestClaimId = a.ClaimIds[^1], kind = a.Kind, claimIds = a.ClaimIds })
                     : Results.NotFound();
             }

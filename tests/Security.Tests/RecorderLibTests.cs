@@ -153,23 +153,26 @@ public class RecorderLibTests
         Assert.True(File.Exists(keep));
     }
 
-    internal static async Task<int> PendingSession(IServiceProvider services, string dir, bool brokenOverlay = false)
+    /// <summary>A session pending post-processing: screen, overlay and one microphone per entry of
+    /// <paramref name="audioDelays"/>, recorded that many seconds after the screen.</summary>
+    internal static async Task<int> PendingSession(IServiceProvider services, string dir, bool brokenOverlay = false, double[]? audioDelays = null)
     {
         using var scope = services.CreateScope();
         var ctx = scope.ServiceProvider.GetRequiredService<RecorderDbContext>();
         var now = DateTime.UtcNow;
         var session = new Session { Status = "completed", StartedAt = now, PostProcessingStatus = "pending",
             AutoMergeOverlay = true, AutoMergeAudio = true, Create32xSpeedup = true };
-        var sources = new[]
+        var sources = new List<(SourceRecording, string, double)>
         {
-            (new SourceRecording { Session = session, SourceType = "video", IsPrimary = true, Status = "done" }, Media.Video(Path.Combine(dir, "primary_0.ts"))),
+            (new SourceRecording { Session = session, SourceType = "video", IsPrimary = true, Status = "done" }, Media.Video(Path.Combine(dir, "primary_0.ts")), 0),
             (new SourceRecording { Session = session, SourceType = "video", IsOverlay = true, Status = "done" },
-                brokenOverlay ? WriteGarbage(Path.Combine(dir, "overlay_0.ts")) : Media.Video(Path.Combine(dir, "overlay_0.ts"))),
-            (new SourceRecording { Session = session, SourceType = "audio", Status = "done" }, Media.Audio(Path.Combine(dir, "audio_0.ts"))),
+                brokenOverlay ? WriteGarbage(Path.Combine(dir, "overlay_0.ts")) : Media.Video(Path.Combine(dir, "overlay_0.ts")), 0),
         };
-        foreach (var (source, path) in sources)
+        sources.AddRange((audioDelays ?? [0]).Select((delay, i) =>
+            (new SourceRecording { Session = session, SourceType = "audio", Status = "done" }, Media.Audio(Path.Combine(dir, $"audio{i}_0.ts")), delay)));
+        foreach (var (source, path, delay) in sources)
             ctx.Chunks.Add(new Chunk { Session = session, SourceRecording = source, Sequence = 0, OriginalPath = path,
-                RecordedAt = now, IsProcessed = true, IsOriginalAvailable = true });
+                RecordedAt = now.AddSeconds(delay), IsProcessed = true, IsOriginalAvailable = true });
         await ctx.SaveChangesAsync();
         return session.Id;
     }
@@ -207,6 +210,26 @@ public class RecorderLibTests
             events.Select(e => e.EventType));
         var mergedEvent = Assert.IsType<RecorderEvent.ChunkMerged>(events[1]);
         Assert.Equal((primary.Id, primary.MergedPath, primary.MergedSpeedupPath), (mergedEvent.ChunkId, mergedEvent.MergedPath, mergedEvent.MergedSpeedupPath));
+    }
+
+    [Theory]
+    [InlineData(new[] { 0.5 })]
+    [InlineData(new[] { 0.0, 0.5 })]
+    public async Task Post_processing_delays_a_later_microphone_and_mixes_two(double[] audioDelays)
+    {
+        using var db = new TestDatabase();
+        await using var services = Media.RecorderServices(db);
+        var id = await PendingSession(services, Media.TempDir(), audioDelays: audioDelays);
+
+        await new SessionPostProcessor(services.GetRequiredService<IServiceScopeFactory>(), new RecorderEventBus(), Ffmpeg, ModuleIpcTests.Log).ProcessSessionAsync(id);
+
+        using var scope = services.CreateScope();
+        var ctx = scope.ServiceProvider.GetRequiredService<RecorderDbContext>();
+        var session = ctx.Sessions.Single(s => s.Id == id);
+        Assert.Equal(("completed", null), (session.PostProcessingStatus, session.PostProcessingError));
+        var primary = ctx.Chunks.Single(c => c.SourceRecording.IsPrimary);
+        Assert.Contains("audio", Media.Probe(primary.WithAudioPath!, "-select_streams a -show_entries stream=codec_type"));
+        Assert.True(File.Exists(primary.WithAudioSpeedupPath));
     }
 
     [Fact]

@@ -47,6 +47,15 @@ public static class Media
         return path;
     }
 
+    /// <summary>Runs ffprobe with <paramref name="query"/> on <paramref name="path"/> and returns its trimmed answer.</summary>
+    public static string Probe(string path, string query)
+    {
+        using var p = Process.Start(new ProcessStartInfo("ffprobe", $"-v error {query} -of csv=p=0 \"{path}\"") { RedirectStandardOutput = true })!;
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return output.Trim();
+    }
+
     public static string Video(string path) =>
         Clip(path, "-f lavfi -i testsrc=size=320x240:rate=15", "-c:v libx264 -preset ultrafast -pix_fmt yuv420p");
 

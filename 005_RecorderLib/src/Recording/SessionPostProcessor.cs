@@ -501,9 +501,9 @@ namespace RecorderLib.Recording
                     args += $" -map 0:v:0";
                 }
 
-                // The brackets are stripped for both kinds of entry. "[aout]" becomes "aout", and
-                // an unfiltered "[1:a]" becomes the stream specifier "1:a".
-                args += $" -map \"{mapParts[0].TrimStart('[').TrimEnd(']')}\"";
+                // A filter output ("[a0]", "[aout]") is mapped by its label in brackets; only an
+                // unfiltered "[1:a]" loses them and becomes the stream specifier "1:a".
+                args += $" -map \"{(mapParts[0].Contains(':') ? mapParts[0].TrimStart('[').TrimEnd(']') : mapParts[0])}\"";
 
                 // Padding the video changes its frames, so it must be re-encoded. Otherwise the
                 // video stream is copied as is.
