@@ -64,8 +64,7 @@ public sealed class EfsStandIn
             lock (_lock)
             {
                 return _bySubmission.TryGetValue(id, out var p)
-                    ? Results.Json(new { submissionId = id, state = p.State, partsSent = p.NextPart - 1,
-                        partsProcessed = p.NextPart - 1, workerOwned = true, lastError = (string?)null })
+                    ? Results.Json(new { submissionId = id, state = p.State, partsSent = p.NextPart - 1 })
                     : Results.NotFound();
             }
         });
@@ -102,7 +101,7 @@ public sealed class EfsStandIn
             Directory.CreateDirectory(package.Dir);
             _packages[id] = package;
             _bySubmission[package.SubmissionId] = package;
-            return Results.Json(new { packageId = id, serial = 1, localPackageId = _counter, submissionId = package.SubmissionId, workingCopyDir = package.Dir });
+            return Results.Json(new { packageId = id, localPackageId = _counter, submissionId = package.SubmissionId, workingCopyDir = package.Dir });
         }
     }
 
@@ -131,8 +130,6 @@ public sealed class EfsStandIn
                 partNr = body.PartNr,
                 canonicalCiphertextDigestHex = Convert.ToHexStringLower(SHA512.HashData(bytes)),
                 ciphertextSizeBytes = bytes.LongLength,
-                operatorAlreadyIngested = false,
-                debitedMilliBit = 0,
             });
         }
     }

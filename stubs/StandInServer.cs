@@ -9,15 +9,11 @@ public sealed class StandInServer : IAsyncDisposable
 {
     private readonly WebApplication _app;
 
-    private StandInServer(WebApplication app, CprRegistryStandIn cpr, TaskServerStandIn tasks)
+    private StandInServer(WebApplication app)
     {
         _app = app;
-        Cpr = cpr;
-        Tasks = tasks;
     }
 
-    public CprRegistryStandIn Cpr { get; }
-    public TaskServerStandIn Tasks { get; }
     public int Port { get; private set; }
     public string BaseUrl => $"http://127.0.0.1:{Port}";
 
@@ -32,13 +28,12 @@ public sealed class StandInServer : IAsyncDisposable
         app.UseWebSockets();
 
         var cpr = new CprRegistryStandIn();
-        var tasks = new TaskServerStandIn(dataFile ?? Path.Combine(AppContext.BaseDirectory, "data.json"));
         cpr.Map(app);
         new DashboardHubStandIn(cpr, operatorId, new CatalogLogger(NullLogger<CatalogLogger>.Instance)).Map(app);
-        tasks.Map(app);
+        new TaskServerStandIn(dataFile ?? Path.Combine(AppContext.BaseDirectory, "data.json")).Map(app);
         new EfsStandIn(Path.Combine(Path.GetTempPath(), "efs-standin")).Map(app);
 
-        var server = new StandInServer(app, cpr, tasks);
+        var server = new StandInServer(app);
         await app.StartAsync();
         server.Port = new Uri(app.Urls.First()).Port;
         return server;

@@ -13,22 +13,15 @@ public sealed class TaskServerStandIn
 
     private readonly object _lock = new();
     private readonly List<User> _users;
+    /// <summary>The server's tasks, in the task API's item shape.</summary>
+    private readonly List<JsonObject> _tasks;
     private readonly Dictionary<string, (User User, DateTime ExpiresAt)> _sessions = new(StringComparer.Ordinal);
 
     public TaskServerStandIn(string dataFile)
     {
         var data = JsonNode.Parse(File.ReadAllText(dataFile))!;
         _users = data["users"].Deserialize<List<User>>(JsonSerializerOptions.Web)!;
-        Tasks = data["tasks"]!.AsArray().Select(t => t!.AsObject()).ToList();
-    }
-
-    /// <summary>The server's tasks, in the task API's item shape.</summary>
-    public List<JsonObject> Tasks { get; }
-
-    /// <summary>Forgets every token handed out, as a restarted back end would.</summary>
-    public void RevokeAllTokens()
-    {
-        lock (_lock) _sessions.Clear();
+        _tasks = data["tasks"]!.AsArray().Select(t => t!.AsObject()).ToList();
     }
 
     public void Map(WebApplication app)
@@ -52,7 +45,7 @@ public sealed class TaskServerStandIn
             {
                 if (!_sessions.TryGetValue(token, out var session) || session.ExpiresAt <= DateTime.UtcNow)
                     return Results.Json(new { error = "unauthorized" }, statusCode: 401);
-                var items = Tasks
+                var items = _tasks
                     .Where(t => openOnly != true || (int?)t["Status"] == 0)
                     .Take(perPage ?? 50)
                     .Select(t =>

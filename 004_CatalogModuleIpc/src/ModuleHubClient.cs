@@ -28,13 +28,11 @@ public sealed class ModuleHubClient : IAsyncDisposable
     private readonly ICrossModulePublicKeyDirectory _peerDirectory;
     private readonly CatalogLogger _log;
     private readonly Func<string, string, Exception?, Exception> _exceptionFactory;
-    private readonly bool _registerSelfFirst;
     private readonly TimeProvider _time;
     private readonly ConcurrentDictionary<string, TaskCompletionSource<JsonElement>> _pending = new();
     private readonly SemaphoreSlim _sendLock = new(1, 1);
     private readonly SemaphoreSlim _registerLock = new(1, 1);
     private readonly HashSet<string> _registeredPeers = new(StringComparer.Ordinal);
-    private readonly HashSet<string> _knownPeers = new(StringComparer.Ordinal);
     private readonly CancellationTokenSource _stopping = new();
     private readonly Task? _loop;
     private ClientWebSocket? _socket;
@@ -58,7 +56,6 @@ public sealed class ModuleHubClient : IAsyncDisposable
         _peerDirectory = peerDirectory;
         _log = log;
         _exceptionFactory = exceptionFactory;
-        _registerSelfFirst = registerSelfFirst;
         _time = time ?? TimeProvider.System;
         if (!disableReconnectLoop)
             _loop = Task.Run(ConnectLoopAsync);
@@ -115,7 +112,6 @@ public sealed class ModuleHubClient : IAsyncDisposable
 
             _peerDirectory.Set(connectionId, peerServiceId, pubkey);
             _registeredPeers.Add(peerServiceId);
-            _knownPeers.Add(peerServiceId);
             _log.Info($"hub: registered with '{peerServiceId}' on connection {connectionId}");
         }
         finally
@@ -233,16 +229,13 @@ public sealed class ModuleHubClient : IAsyncDisposable
                 if (hello is not { } h || Str(h, "type") != "hello" || Str(h, "connectionId") is not { } connectionId)
                     throw new WebSocketException("The hub did not greet with a connection id.");
 
-                lock (_registeredPeers) _registeredPeers.Clear();
+                await _registerLock.WaitAsync(ct).ConfigureAwait(false);
+                _registeredPeers.Clear();
+                _registerLock.Release();
                 _socket = socket;
                 _connectionId = connectionId;
                 _connected.TrySetResult();
                 _log.Info($"hub: connected to {_uri} as connection {connectionId}");
-                if (_registerSelfFirst)
-                {
-                    foreach (var peer in _knownPeers.ToArray())
-                        _ = EnsureModuleRegisteredAsync(peer, ct);
-                }
 
                 while (await ReceiveFrameAsync(socket, ct).ConfigureAwait(false) is { } frame)
                 {

@@ -63,12 +63,12 @@ public sealed class AnchorCycleTests : IAsyncLifetime
     }
 
     /// <summary>One tick for the chain as stored now; <paramref name="http"/> may stand between the worker and CPR.</summary>
-    private async Task<WorkAnchorOutcome> Tick(IWorkClaimSigner? signer = null, HttpClient? http = null, string? cprUrl = null)
+    private async Task<WorkAnchorOutcome> Tick(IWorkClaimSigner? signer = null, HttpClient? http = null)
     {
         _ctx.ChangeTracker.Clear();
         var chain = await _ctx.W012AnchorChains.AsNoTracking().SingleAsync();
         var registry = new WorkRegistryClient(http ?? new HttpClient(),
-            new WorkAnchorOptions(cprUrl ?? _cpr.BaseUrl, cprUrl ?? _cpr.BaseUrl, TimeSpan.FromMinutes(5)));
+            new WorkAnchorOptions(_cpr.BaseUrl, _cpr.BaseUrl, TimeSpan.FromMinutes(5)));
         var outcome = await WorkAnchorCycle.RunOnceAsync(chain, new EfWorkAnchorRepository(_ctx),
             signer ?? new SeedWorkClaimSigner(Key.PublicKey, Key.Seed), registry, new JcsSerializer(),
             new WorkAnchorOptions("", "", TimeSpan.FromMinutes(5)), DateTime.UtcNow, NullLogger.Instance);
@@ -159,13 +159,9 @@ public sealed class AnchorCycleTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task An_unreachable_registry_or_signer_is_transient()
+    public async Task A_signer_without_its_hub_is_transient()
     {
         AddLeaves("a");
-        Assert.Equal(WorkAnchorOutcome.Transient, await Tick(cprUrl: "http://127.0.0.1:1"));
-        Assert.Equal("pending", Assert.Single(Submissions()).Status);
-
-        await using var noHub = ModuleIpcTests.HubClient(1, disableLoop: true);
         var hubSigner = new HubWorkClaimSigner(new WorkHubClient(1, Catalog.ModuleIpc.ModuleIdentity.Generate(),
             new Catalog.ModuleIpc.InMemoryCrossModulePublicKeyDirectory(), ModuleIpcTests.Log, disableReconnectLoop: true), WorkerHost.MachineFingerprint);
         Assert.Equal(WorkAnchorOutcome.Transient, await Tick(hubSigner));

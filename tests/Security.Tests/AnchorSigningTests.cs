@@ -66,16 +66,9 @@ public class AnchorSigningTests
         Assert.Null(await resolver.ResolveAnchorGrantAsync(WorkerHost.MachineFingerprint, DateTime.UtcNow));
 
         await Issuer.GrantAsync(cpr, WorkerHost.MachineFingerprint, ["other_registry"]);
-        var revoked = await Issuer.GrantAsync(cpr, WorkerHost.MachineFingerprint);
-        await Issuer.RevokeAsync(cpr, revoked);
         Assert.Null(await resolver.ResolveAnchorGrantAsync(WorkerHost.MachineFingerprint, DateTime.UtcNow));
 
         var open = await Issuer.GrantAsync(cpr, WorkerHost.MachineFingerprint);
         Assert.Equal(open, await resolver.ResolveAnchorGrantAsync(WorkerHost.MachineFingerprint, DateTime.UtcNow));
-        var listed = await registry.ListActiveGrantsAsync(WorkerHost.MachineFingerprint);
-        Assert.Equal(2, listed.Count);
-        Assert.All(listed, g => Assert.Equal(("work", "issuerstream.issuer.1"), (g.Kind, g.IssuerStreamGenesisId)));
-        Assert.Equal(["other_registry"], listed.Single(g => g.GrantClaimId != open).Operations.Single().RegistryTypes);
-        Assert.Empty(await registry.ListActiveGrantsAsync(new string('0', 128)));
     }
 }

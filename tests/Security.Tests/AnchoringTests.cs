@@ -93,13 +93,12 @@ public class AnchoringTests
         Assert.Equal(("withaudio", Convert.ToHexStringLower(System.Security.Cryptography.SHA512.HashData("first"u8)), 5L),
             (leaf.Variant, leaf.Sha512Hex, leaf.FileBytes));
 
+        // The recorded variant comes again beside a new file of the same chunk: only the new one is added.
         File.WriteAllText(file, "changed");
-        bus.Emit(new RecorderEvent.ChunkAudioMerged(7, 70, file, null, DateTime.UtcNow));
-        bus.Emit(new RecorderEvent.ChunkMerged(7, 71, file, null, DateTime.UtcNow));
+        File.WriteAllText(file + ".32x", "speedup");
+        bus.Emit(new RecorderEvent.ChunkAudioMerged(7, 70, file, file + ".32x", DateTime.UtcNow));
         await WorkerHost.Until(() => worker.Scoped(db => db.W012AnchorLeaves.Count() == 2));
-        await Task.Delay(500);
-        Assert.Equal(leaf.Sha512Hex, worker.Scoped(db => db.W012AnchorLeaves.Single(l => l.RecorderChunkId == 70).Sha512Hex));
-        Assert.Equal(2, worker.Scoped(db => db.W012AnchorLeaves.Count()));
+        Assert.Equal(leaf.Sha512Hex, worker.Scoped(db => db.W012AnchorLeaves.Single(l => l.Variant == "withaudio").Sha512Hex));
         Assert.Equal(1, worker.Scoped(db => db.W012AnchorChains.Count()));
     }
 

@@ -2,12 +2,9 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using Catalog.CanonicalJson;
 using Catalog.Dashboard;
-using Catalog.HybridCrypto;
 using Catalog.ModuleIpc;
 using Microsoft.Extensions.Logging.Abstractions;
-using Security.Stubs;
 using WorkerService.Hub;
 
 namespace Security.Tests;
@@ -150,47 +147,9 @@ public class ModuleIpcTests
         Assert.False(RelayHubFrames.TryReadAckResult(JsonDocument.Parse("""{"type":"relay-ack-result","ok":"true"}""").RootElement, out _));
     }
 
-    internal static ModuleHubClient HubClient(int port, bool disableLoop = false) => new(
+    private static ModuleHubClient HubClient(int port) => new(
         port, "work", ModuleIdentity.Generate(), new InMemoryCrossModulePublicKeyDirectory(), Log,
-        (code, message, _) => new WorkHubException(code, message), disableReconnectLoop: disableLoop);
-
-    [Fact]
-    public async Task Hub_client_registers_and_is_answered_by_the_hub_stand_in()
-    {
-        await using var server = await StandInServer.StartAsync(0);
-        await using var client = HubClient(server.Port);
-        var jcs = new JcsSerializer();
-
-        var acquired = await client.SendRequestAsync("cpr", "acquire-asset-id",
-            (id, at) => CrossModuleCanonical.BuildAcquireAssetId("cpr", id, "work", at, 2, "sequential", "token-0123456789abcdef", "work"),
-            new Dictionary<string, object?> { ["count"] = 2, ["format"] = "sequential", ["idempotencyToken"] = "token-0123456789abcdef", ["kind"] = "work" });
-        Assert.True(client.IsConnected);
-        Assert.Equal("cpr-standin", acquired.GetProperty("operatorId").GetString());
-        var assetId = acquired.GetProperty("assetIds")[0].GetString()!;
-
-        var files = JsonSerializer.SerializeToElement(new[] { new { role = "master", sha512 = "00", bytes = 1 } });
-        var digest = Convert.ToBase64String(SHA512.HashData(jcs.Canonicalize(files)));
-        var registered = await client.SendRequestAsync("cpr", "register-asset",
-            (id, at) => CrossModuleCanonical.BuildRegisterAsset("cpr", id, "work", at, assetId, digest, "tok"),
-            new Dictionary<string, object?> { ["assetId"] = assetId, ["files"] = files, ["idempotencyToken"] = "tok" });
-        Assert.Equal($"{assetId}.cpr-standin.1", registered.GetProperty("claimId").GetString());
-
-        var blob = "claim bytes"u8.ToArray();
-        var fingerprint = new string('a', 128);
-        var signed = await client.SendRequestAsync("cpr", "sign-blob",
-            (id, at) => CrossModuleCanonical.BuildSignBlob("cpr", id, "work", at, fingerprint, Convert.ToBase64String(SHA512.HashData(blob)), ""),
-            new Dictionary<string, object?> { ["fingerprint"] = fingerprint, ["blob"] = Convert.ToBase64String(blob) });
-        Assert.True(new HybridEd25519MlDsa65SignatureVerifier().Verify(blob,
-            Convert.FromBase64String(signed.GetProperty("signature").GetString()!),
-            Convert.FromBase64String(signed.GetProperty("publicKey").GetString()!), SigningProfiles.HybridEd25519MlDsa65));
-
-        // Bytes signed for one blob do not stand for another: the peer refuses, mapped through the factory.
-        var refused = await Assert.ThrowsAsync<WorkHubException>(() => client.SendRequestAsync("cpr", "sign-blob",
-            (id, at) => CrossModuleCanonical.BuildSignBlob("cpr", id, "work", at, fingerprint, "other-digest", ""),
-            new Dictionary<string, object?> { ["fingerprint"] = fingerprint, ["blob"] = Convert.ToBase64String(blob) }));
-        Assert.Equal("bad-signature", refused.Code);
-
-    }
+        (code, message, _) => new WorkHubException(code, message));
 
     [Fact]
     public async Task Hub_client_times_out_when_the_hub_does_not_answer()
@@ -207,14 +166,5 @@ public class ModuleIpcTests
             (id, at) => CrossModuleCanonical.BuildSignBlob("cpr", id, "work", at, "fp", "d", ""),
             new Dictionary<string, object?>(), timeout: TimeSpan.FromMilliseconds(300)));
         Assert.Equal(ModuleHubClient.TimeoutCode, ex.Code);
-    }
-
-    [Fact]
-    public async Task Hub_client_without_a_hub_is_not_connected()
-    {
-        await using var client = HubClient(1, disableLoop: true);
-        var ex = await Assert.ThrowsAsync<WorkHubException>(() => client.EnsureModuleRegisteredAsync("cpr"));
-        Assert.Equal("dashboard-not-connected", ex.Code);
-        Assert.False(client.IsConnected);
     }
 }

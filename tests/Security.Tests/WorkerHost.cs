@@ -83,10 +83,6 @@ public static class Issuer
         SubmitAsync(standIns, DelegationClaimBuilder.BuildGrantClaim(new DelegationGrantInputs(
             "issuerstream", "issuer", ClientIdempotencyToken.New(), granteeFingerprint, ["anchor"], DateTime.UtcNow,
             AnchorRegistryTypes: registryTypes, Kind: "work")));
-
-    public static Task<string> RevokeAsync(StandInServer standIns, string grantClaimId) =>
-        SubmitAsync(standIns, DelegationClaimBuilder.BuildRevokeClaim(new DelegationRevokeInputs(
-            "issuerstream", "issuer", ClientIdempotencyToken.New(), grantClaimId, DateTime.UtcNow)));
 }
 
 /// <summary>A hub that answers every request with <paramref name="answer"/>, for the callers' answer handling.</summary>

@@ -7,7 +7,7 @@ public class FfmpegHelper
 {
     public FfmpegHelper(string ffmpegPath)
     {
-        FfmpegPath = string.IsNullOrWhiteSpace(ffmpegPath) ? "ffmpeg" : ffmpegPath;
+        FfmpegPath = ffmpegPath;
     }
 
     /// <summary>The FFmpeg executable, from the Recorder:FfmpegPath setting.</summary>
@@ -29,7 +29,7 @@ public class FfmpegHelper
     {
         var process = new Process
         {
-            StartInfo = new ProcessStartInfo(FfmpegPath, "-hide_banner -nostats " + arguments)
+            StartInfo = new ProcessStartInfo(FfmpegPath, arguments)
             {
                 WorkingDirectory = workingDirectory ?? "",
                 UseShellExecute = false,
