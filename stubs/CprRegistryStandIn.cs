@@ -1,6 +1,7 @@
 // Stand-in for the CPR registry's HTTP API (a server that can't be had here). It verifies each
 // claim's proof with the project's own verifiers over the project's JCS bytes, threads every subject
 // by sequence_number / previous_claim_id, keeps everything in memory and answers from it.
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -107,7 +108,7 @@ public sealed class CprRegistryStandIn
         bool verified;
         try
         {
-            verified = _verifiers.Verify(canonical, FromBase64Url(Str(proof, "signature")), FromBase64Url(Str(proof, "public_key")), profile);
+            verified = _verifiers.Verify(canonical, Base64Url.DecodeFromChars(Str(proof, "signature")), Base64Url.DecodeFromChars(Str(proof, "public_key")), profile);
         }
         catch (UnsupportedProfileException ex)
         {
@@ -209,10 +210,4 @@ public sealed class CprRegistryStandIn
 
     private static string? Str(JsonElement obj, string name) =>
         obj.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
-
-    private static byte[] FromBase64Url(string? value)
-    {
-        var s = (value ?? "").Replace('-', '+').Replace('_', '/');
-        return Convert.FromBase64String(s.PadRight(s.Length + (4 - s.Length % 4) % 4, '='));
-    }
 }

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Text.Json.Nodes;
 using Catalog.HybridCrypto;
 
@@ -13,10 +14,7 @@ public static class RegistryClaimEnvelope
     {
         ["algorithm"] = SigningProfiles.HybridEd25519MlDsa65.Algorithm,
         ["parameter_set"] = SigningProfiles.HybridEd25519MlDsa65.ParameterSet,
-        ["public_key"] = Base64Url(publicKey),
-        ["signature"] = Base64Url(signature),
+        ["public_key"] = Base64Url.EncodeToString(publicKey),
+        ["signature"] = Base64Url.EncodeToString(signature),
     };
-
-    public static string Base64Url(byte[] bytes) =>
-        Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }
