@@ -14,6 +14,9 @@ pg_ctlcluster $cluster status >/dev/null 2>&1 || pg_ctlcluster $cluster start
 psql_admin() { runuser -u postgres -- psql -v ON_ERROR_STOP=1 -tAc "$1"; }
 [ "$(psql_admin "SELECT 1 FROM pg_roles WHERE rolname='security'")" = 1 ] \
   || psql_admin "CREATE ROLE security LOGIN PASSWORD 'security' CREATEDB" >/dev/null
+# The tests drop their databases WITH (FORCE), which must also end an autovacuum worker found there.
+[ "$(psql_admin "SELECT pg_has_role('security', 'pg_signal_backend', 'MEMBER')")" = t ] \
+  || psql_admin "GRANT pg_signal_backend TO security" >/dev/null
 for db in security_worker security_recorder; do
   [ "$(psql_admin "SELECT 1 FROM pg_database WHERE datname='$db'")" = 1 ] \
     || psql_admin "CREATE DATABASE $db OWNER security" >/dev/null

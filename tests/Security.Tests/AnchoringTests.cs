@@ -34,30 +34,34 @@ public class AnchoringTests
 
         await using var worker = new WorkerHost(standIns, workerDb, recorderDb, signing);
         _ = worker.Services;
+        // The video and audio merges may fall on either side of a tick, so the four leaves take one or two anchors.
         await WorkerHost.Until(() => worker.Scoped(db =>
-            db.W012AnchorLeaves.Count() == 4 && db.W012AnchorLeaves.All(l => l.AnchorSequence == 1)));
+            db.W012AnchorLeaves.Count() == 4 && db.W012AnchorLeaves.All(l => l.AnchorSequence != null)));
 
         var chain = worker.Scoped(db => db.W012AnchorChains.AsNoTracking().Single());
         var stream = worker.Scoped(db => db.W012WorkStreams.AsNoTracking().Single());
-        var submission = worker.Scoped(db => db.W012AnchorSubmissions.AsNoTracking().Single());
-        Assert.Equal((1L, grant, chain.LastClaimId), (chain.LastSequenceNumber, chain.GrantedBy, chain.GenesisClaimId));
+        var submissions = worker.Scoped(db => db.W012AnchorSubmissions.AsNoTracking().OrderBy(s => s.SequenceNumber).ToList());
+        Assert.Equal((grant, submissions[0].ClaimId), (chain.GrantedBy, chain.GenesisClaimId));
         Assert.Equal($"{stream.AssetId}.cpr-standin.1", stream.RegistrationClaimId);
         Assert.Equal(["merged", "mergedspeedup", "withaudio", "withaudiospeedup"],
             worker.Scoped(db => db.W012AnchorLeaves.Select(l => l.Variant).OrderBy(v => v).ToList()));
-        Assert.Equal(("accepted", chain.LastClaimId, 4L), (submission.Status, submission.ClaimId, submission.OperationCount));
+        Assert.All(submissions, s => Assert.Equal("accepted", s.Status));
+        Assert.Equal((chain.LastSequenceNumber, chain.LastClaimId, 4L),
+            (submissions[^1].SequenceNumber, submissions[^1].ClaimId, submissions.Sum(s => s.OperationCount)));
 
         var anchored = await worker.Services.GetRequiredService<WorkRegistryClient>().GetAnchoredClaimAsync(chain.LastClaimId!);
-        Assert.Equal((submission.MerkleRoot, 1L), (anchored!.MerkleRoot, anchored.SequenceNumber));
+        Assert.Equal((submissions[^1].MerkleRoot, chain.LastSequenceNumber), (anchored!.MerkleRoot, anchored.SequenceNumber));
         Assert.Equal(grant, (await CprClaim(standIns, chain.LastClaimId!)).GetProperty("extensions").GetProperty("granted_by").GetString());
 
         var extra = Path.Combine(Media.TempDir(), "extra_merged.ts");
         File.WriteAllText(extra, "second batch");
         worker.Services.GetRequiredService<RecorderEventBus>().Emit(new RecorderEvent.ChunkMerged(1, 999, extra, null, DateTime.UtcNow));
-        await WorkerHost.Until(() => worker.Scoped(db => db.W012AnchorChains.Single().LastSequenceNumber == 2));
+        await WorkerHost.Until(() => worker.Scoped(db => db.W012AnchorChains.Single().LastSequenceNumber == chain.LastSequenceNumber + 1));
 
         var second = worker.Scoped(db => db.W012AnchorChains.AsNoTracking().Single());
         var ext = (await CprClaim(standIns, second.LastClaimId!)).GetProperty("extensions");
-        Assert.Equal((2, chain.LastClaimId), (ext.GetProperty("sequence_number").GetInt64(), ext.GetProperty("previous_claim_id").GetString()));
+        Assert.Equal((chain.LastSequenceNumber + 1, chain.LastClaimId),
+            (ext.GetProperty("sequence_number").GetInt64(), ext.GetProperty("previous_claim_id").GetString()));
         Assert.Equal(second.LastClaimId, worker.Scoped(db => db.W012AnchorLeaves.Single(l => l.RecorderChunkId == 999).AnchorClaimId));
     }
 
