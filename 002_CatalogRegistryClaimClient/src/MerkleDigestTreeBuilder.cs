@@ -45,11 +45,10 @@ public class MerkleDigestTreeBuilder
         int n = 1;
         while (n < _leaves.Count) n *= 2;
         var padHash = SHA512.HashData(Array.Empty<byte>()); // SHA-512("")
-        // Padding is appended to _leaves itself, so LeafCount rises after Build, e.g. from 3 to 4.
-        // Repeat Builds give the same root, but an AddLeaf after Build lands behind the pad
-        // leaves.
-        while (_leaves.Count < n)
-            _leaves.Add(padHash);
+        // Padding goes on a copy, so LeafCount and a later AddLeaf see only the added leaves.
+        var leaves = new List<byte[]>(_leaves);
+        while (leaves.Count < n)
+            leaves.Add(padHash);
 
         // Build binary tree
         int total = 2 * n;
@@ -59,7 +58,7 @@ public class MerkleDigestTreeBuilder
 
         // Leaves at indices [n..2n-1]
         for (int i = 0; i < n; i++)
-            _tree[n + i] = _leaves[i];
+            _tree[n + i] = leaves[i];
 
         // Internal nodes at indices [1..n-1]
         for (int i = n - 1; i >= 1; i--)

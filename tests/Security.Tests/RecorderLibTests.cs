@@ -154,24 +154,25 @@ public class RecorderLibTests
 
     /// <summary>A session pending post-processing: screen, overlay and one microphone per entry of
     /// <paramref name="audioDelays"/>, recorded that many seconds after the screen.</summary>
-    internal static async Task<int> PendingSession(IServiceProvider services, string dir, bool brokenOverlay = false, double[]? audioDelays = null)
+    internal static async Task<int> PendingSession(IServiceProvider services, string dir, bool brokenOverlay = false, double[]? audioDelays = null, int sequences = 1)
     {
         using var scope = services.CreateScope();
         var ctx = scope.ServiceProvider.GetRequiredService<RecorderDbContext>();
         var now = DateTime.UtcNow;
         var session = new Session { Status = "completed", StartedAt = now, PostProcessingStatus = "pending",
             AutoMergeOverlay = true, AutoMergeAudio = true, Create32xSpeedup = true };
-        var sources = new List<(SourceRecording, string, double)>
+        var sources = new List<(SourceRecording, Func<int, string>, double)>
         {
-            (new SourceRecording { Session = session, SourceType = "video", IsPrimary = true, Status = "done" }, Media.Video(Path.Combine(dir, "primary_0.ts")), 0),
+            (new SourceRecording { Session = session, SourceType = "video", IsPrimary = true, Status = "done" }, n => Media.Video(Path.Combine(dir, $"primary_{n}.ts")), 0),
             (new SourceRecording { Session = session, SourceType = "video", IsOverlay = true, Status = "done" },
-                brokenOverlay ? WriteGarbage(Path.Combine(dir, "overlay_0.ts")) : Media.Video(Path.Combine(dir, "overlay_0.ts")), 0),
+                n => brokenOverlay ? WriteGarbage(Path.Combine(dir, $"overlay_{n}.ts")) : Media.Video(Path.Combine(dir, $"overlay_{n}.ts")), 0),
         };
         sources.AddRange((audioDelays ?? [0]).Select((delay, i) =>
-            (new SourceRecording { Session = session, SourceType = "audio", Status = "done" }, Media.Audio(Path.Combine(dir, $"audio{i}_0.ts")), delay)));
-        foreach (var (source, path, delay) in sources)
-            ctx.Chunks.Add(new Chunk { Session = session, SourceRecording = source, Sequence = 0, OriginalPath = path,
-                RecordedAt = now.AddSeconds(delay), IsProcessed = true, IsOriginalAvailable = true });
+            (new SourceRecording { Session = session, SourceType = "audio", Status = "done" }, (Func<int, string>)(n => Media.Audio(Path.Combine(dir, $"audio{i}_{n}.ts"))), delay)));
+        foreach (var (source, clip, delay) in sources)
+            for (var n = 0; n < sequences; n++)
+                ctx.Chunks.Add(new Chunk { Session = session, SourceRecording = source, Sequence = n, OriginalPath = clip(n),
+                    RecordedAt = now.AddSeconds(delay), IsProcessed = true, IsOriginalAvailable = true });
         await ctx.SaveChangesAsync();
         return session.Id;
     }
@@ -229,6 +230,30 @@ public class RecorderLibTests
         var primary = ctx.Chunks.Single(c => c.SourceRecording.IsPrimary);
         Assert.Contains("audio", Media.Probe(primary.WithAudioPath!, "-select_streams a -show_entries stream=codec_type"));
         Assert.True(File.Exists(primary.WithAudioSpeedupPath));
+    }
+
+    [Fact]
+    public async Task Post_processing_names_each_merge_after_its_1fps_file_when_no_original_is_kept()
+    {
+        using var db = new TestDatabase();
+        await using var services = Media.RecorderServices(db);
+        var id = await PendingSession(services, Media.TempDir(), sequences: 2);
+        using (var scope = services.CreateScope())
+        {
+            var ctx = scope.ServiceProvider.GetRequiredService<RecorderDbContext>();
+            var chunks = new ChunkService(ctx, ModuleIpcTests.Log);
+            foreach (var chunk in ctx.Chunks.Where(c => c.SourceRecording.SourceType == "video").ToList())
+                await chunks.UpdateProcessingStatusAsync(chunk.Id, new ChunkProcessingUpdate
+                    { OneFpsPath = Media.Video(chunk.OriginalPath!.Replace(".ts", "_1fps.ts")), DeleteOriginal = true });
+        }
+
+        await new SessionPostProcessor(services.GetRequiredService<IServiceScopeFactory>(), new RecorderEventBus(), Ffmpeg, ModuleIpcTests.Log).ProcessSessionAsync(id);
+
+        using var read = services.CreateScope();
+        var primary = read.ServiceProvider.GetRequiredService<RecorderDbContext>().Chunks
+            .Where(c => c.SourceRecording.IsPrimary).OrderBy(c => c.Sequence).ToList();
+        Assert.Equal([("primary_0_1fps_merged.ts", "primary_0_1fps_audio.ts"), ("primary_1_1fps_merged.ts", "primary_1_1fps_audio.ts")],
+            primary.Select(c => (Path.GetFileName(c.MergedPath), Path.GetFileName(c.WithAudioPath))));
     }
 
     [Fact]
@@ -335,6 +360,12 @@ public class RecorderLibTests
         var level = await levels.Task.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.InRange(level.Rms, 0f, 1f);
         Assert.NotNull(preview.GetLastAudioLevels());
+        preview.StartAudioPreview(LavfiRecordSource.Audio(), 0.5f);
+        await Task.Delay(3000);
+        var restarted = new TaskCompletionSource<AudioLevels>();
+        preview.OnAudioLevels += l => restarted.TrySetResult(l);
+        await restarted.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.True(preview.IsAudioLive);
         preview.StopAudioPreview();
         Assert.False(preview.IsAudioLive);
         Assert.Null(preview.GetLastAudioLevels());

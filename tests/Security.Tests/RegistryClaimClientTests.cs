@@ -241,6 +241,19 @@ public class RegistryClaimClientTests
     }
 
     [Fact]
+    public void Merkle_tree_built_again_after_another_leaf_matches_a_fresh_tree()
+    {
+        var leaves = Enumerable.Range(0, 4).Select(i => SHA512.HashData([(byte)i])).ToList();
+        var tree = new MerkleDigestTreeBuilder();
+        leaves.Take(3).ToList().ForEach(tree.AddLeaf);
+        tree.Build();
+        tree.AddLeaf(leaves[3]);
+        var fresh = new MerkleDigestTreeBuilder();
+        leaves.ForEach(fresh.AddLeaf);
+        Assert.Equal(fresh.Build(), tree.Build());
+    }
+
+    [Fact]
     public void Merkle_tree_of_nothing_is_the_empty_hash()
     {
         var tree = new MerkleDigestTreeBuilder();

@@ -145,6 +145,23 @@ public sealed class WorkerJobsTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Tasks_closed_on_the_server_are_gone_from_the_list_after_a_refresh()
+    {
+        var dataFile = Path.Combine(Media.TempDir(), "data.json");
+        File.WriteAllText(dataFile, """{ "users": [ { "id": 1001, "username": "alice", "password": "alice-pass" } ], "tasks": [] }""");
+        await using var standIns = await StandInServer.StartAsync(0, dataFile, operatorId: "cprop");
+        using var workerDb = new TestDatabase();
+        await using var worker = new WorkerHost(standIns, workerDb, _recorderDb, new() { ["Work:Anchor:Cadence"] = "01:00:00" });
+        Assert.True((await worker.Services.GetRequiredService<LegacyLoginService>().LoginAsync("alice", "alice-pass")).Success);
+
+        using var scope = worker.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<WorkerDbContext>();
+        db.TaskCaches.Add(new TaskCache { Id = 11, Name = "Closed there", Version = DateTime.UtcNow });
+        await db.SaveChangesAsync();
+        Assert.Empty(await scope.ServiceProvider.GetRequiredService<TaskService>().GetTasksAsync(forceRefresh: true));
+    }
+
+    [Fact]
     public async Task Hub_vends_and_registers_assets_through_the_worker_client()
     {
         var vendor = _worker.Services.GetRequiredService<IWorkAssetIdVendor>();

@@ -57,17 +57,13 @@ public class TaskService
 
         if (shouldRefresh)
         {
-            var count = await RefreshTasksAsync();
-            // When the refresh fails it returns 0; a cache that was empty is read again, but a
-            // stale non-empty cache is returned as it was, so callers can still receive old tasks
-            // after a failed refresh.
-            if (count > 0 || cachedTasks.Count == 0)
-            {
-                cachedTasks = await _db.TaskCaches
-                    .OrderBy(t => t.SiteName)
-                    .ThenBy(t => t.Name)
-                    .ToListAsync();
-            }
+            await RefreshTasksAsync();
+            // The table is read again after every refresh: a failed refresh leaves it as it was,
+            // so callers still receive the old tasks, and an emptied one gives none.
+            cachedTasks = await _db.TaskCaches
+                .OrderBy(t => t.SiteName)
+                .ThenBy(t => t.Name)
+                .ToListAsync();
         }
 
         return cachedTasks;
@@ -215,8 +211,7 @@ public class TaskService
             await _db.SaveChangesAsync();
 
             _logger.LogInformation("Refreshed {Count} tasks from server", serverTasks.Count);
-            // The count is the number of tasks the server sent, not the number of rows changed;
-            // GetTasksAsync reads again only when it is above 0 or the cache was empty.
+            // The count is the number of tasks the server sent, not the number of rows changed.
             return serverTasks.Count;
         }
         catch (Exception ex)

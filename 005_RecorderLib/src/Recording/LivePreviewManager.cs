@@ -363,7 +363,8 @@ public class LivePreviewManager : IDisposable
 				// We use S as RMS approximation since ebur128 doesn't output true per-frame RMS
 				var levelRegex = new Regex(@"M:\s*(-?\d+\.?\d*)\s*S:\s*(-?\d+\.?\d*)", RegexOptions.Compiled);
 
-				_audioProcess = _ffmpegHelper.StartFfmpegProcess(
+				Process? process = null;
+				process = _audioProcess = _ffmpegHelper.StartFfmpegProcess(
 					ffmpegArgs,
 					null,
 					line =>
@@ -396,9 +397,13 @@ public class LivePreviewManager : IDisposable
 						// Process exited normally (EOF or killed)
 						_log.Debug("Audio preview process exited");
 						// Exit callback runs on an FFmpeg helper thread, so this takes _audioLock
-						// and can wait on Start or Stop. It nulls _audioProcess, so the startup
-						// check at 385 and a later Stop find nothing left to shut down.
-						StopAudioPreview();
+						// and can wait on Start or Stop. It stops the preview only when the process
+						// that exited is still the current one, so a newer start is left running.
+						lock (_audioLock)
+						{
+							if (_audioProcess == process)
+								StopAudioPreview();
+						}
 					},
 					closeStdOut: false);
 

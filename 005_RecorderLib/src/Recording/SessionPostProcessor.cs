@@ -166,8 +166,8 @@ namespace RecorderLib.Recording
                 var overlayChunk = overlayChunks.FirstOrDefault(c => c.Sequence == primaryChunk.Sequence);
                 if (overlayChunk == null) continue;
 
-                // The 1 fps version is preferred when it exists. The output names still derive
-                // from OriginalPath, so both variants write to the same merged file name.
+                // The 1 fps version is preferred when it exists. The output names derive from
+                // OriginalPath, or from the file read when no original is kept.
                 var primaryPath = primaryChunk.OneFpsPath ?? primaryChunk.OriginalPath;
                 var overlayPath = overlayChunk.OneFpsPath ?? overlayChunk.OriginalPath;
 
@@ -179,7 +179,7 @@ namespace RecorderLib.Recording
                 }
 
                 var outputDir = Path.GetDirectoryName(primaryPath)!;
-                var baseFileName = Path.GetFileNameWithoutExtension(primaryChunk.OriginalPath);
+                var baseFileName = Path.GetFileNameWithoutExtension(primaryChunk.OriginalPath ?? primaryPath);
                 var mergedPath = Path.Combine(outputDir, $"{baseFileName}_merged.ts");
                 var mergedSpeedupPath = Path.Combine(outputDir, $"{baseFileName}_merged_32x.ts");
 
@@ -369,7 +369,7 @@ namespace RecorderLib.Recording
                 }
 
                 var outputDir = Path.GetDirectoryName(videoPath)!;
-                var baseFileName = Path.GetFileNameWithoutExtension(primaryChunk.OriginalPath);
+                var baseFileName = Path.GetFileNameWithoutExtension(primaryChunk.OriginalPath ?? videoPath);
                 var withAudioPath = Path.Combine(outputDir, $"{baseFileName}_audio.ts");
                 var withAudioSpeedupPath = Path.Combine(outputDir, $"{baseFileName}_audio_32x.ts");
 
