@@ -213,8 +213,9 @@ public sealed class EfsLifecycleClient
         try
         {
             // Clone detaches the element from the parsed document, so the returned value stays
-            // readable after this method returns.
-            return JsonDocument.Parse(raw).RootElement.Clone();
+            // readable after this method returns and the document is disposed.
+            using var doc = JsonDocument.Parse(raw);
+            return doc.RootElement.Clone();
         }
         catch (JsonException ex)
         {

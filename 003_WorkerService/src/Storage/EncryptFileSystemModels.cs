@@ -15,8 +15,9 @@ public sealed record EfsPartPlan(
     public static EfsPartPlan FromJson(string rawJson)
     {
         // Clone detaches the root from the JsonDocument, so Raw and RawJson stay valid however
-        // long the plan lives.
-        return Parse(JsonDocument.Parse(rawJson).RootElement.Clone());
+        // long the plan lives after the document is disposed.
+        using var doc = JsonDocument.Parse(rawJson);
+        return Parse(doc.RootElement.Clone());
     }
 
     public static EfsPartPlan Parse(JsonElement raw)

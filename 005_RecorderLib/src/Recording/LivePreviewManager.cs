@@ -146,17 +146,17 @@ public class LivePreviewManager : IDisposable
 	public async Task StreamVideoToWebSocketAsync(WebSocket webSocket, CancellationToken ct)
 	{
 		Process? process;
-		CancellationTokenSource? cts;
+		CancellationToken stopToken;
 
 		lock (_videoLock)
 		{
-			// Process and token source are copied under the lock because StopVideoPreview can null
-			// the fields at any moment.
+			// Process and stop token are copied under the lock because StopVideoPreview can null
+			// the fields and dispose the token source at any moment.
 			if (!IsVideoLive || _videoProcess == null)
 				throw new InvalidOperationException("Video preview is not active");
 
 			process = _videoProcess;
-			cts = _videoCts;
+			stopToken = _videoCts?.Token ?? CancellationToken.None;
 		}
 
 		_log.Debug("Starting WebSocket stream");
@@ -164,7 +164,7 @@ public class LivePreviewManager : IDisposable
 		// Combined cancellation: external request + preview stop
 		using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(
 			ct,
-			cts?.Token ?? CancellationToken.None);
+			stopToken);
 
 		var buffer = new byte[65536]; // 64KB read buffer
 		
@@ -255,6 +255,12 @@ public class LivePreviewManager : IDisposable
 		catch (Exception ex)
 		{
 			_log.Error($"Error streaming to WebSocket: {ex.Message}");
+		}
+		finally
+		{
+			// Ends the monitor's pending receive, so it never runs on after linkedCts is disposed.
+			linkedCts.Cancel();
+			try { await monitorTask; } catch (OperationCanceledException) { }
 		}
 
 		_log.Debug("WebSocket stream ended");

@@ -71,26 +71,25 @@ public class LiveVideoStreamManager
 
         _log.Info($" Starting stream for source recording {sourceRecordingId}");
 
+        using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+
         // Reject duplicate connections for the same source while a previous session is still alive.
+        // The check and the registration share one lock, so two clients connecting at once can't
+        // both pass.
         bool isDuplicate;
         lock (_activeStreamsLock)
         {
             // A stored entry counts as live only while it is not cancelled. A source whose token
             // was cancelled but not yet removed can connect again.
             isDuplicate = _activeStreams.TryGetValue(sourceRecordingId, out var existing) && !existing.IsCancellationRequested;
+            if (!isDuplicate)
+                _activeStreams[sourceRecordingId] = linkedCts;
         }
         if (isDuplicate)
         {
             _log.Debug($" Rejecting duplicate connection for source {sourceRecordingId}");
             await CloseWithErrorAsync(webSocket, "Stream already active for this source");
             return;
-        }
-
-        using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-
-        lock (_activeStreamsLock)
-        {
-            _activeStreams[sourceRecordingId] = linkedCts;
         }
 
         Process? ffmpegProcess = null;
